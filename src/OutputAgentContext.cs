@@ -693,7 +693,7 @@ namespace SyleRen.OutputDeviceAgent
         private static List<Dictionary<string, object>> PrinterDetails()
         {
             List<Dictionary<string, object>> printers = new List<Dictionary<string, object>>();
-            string defaultName = "";
+            string defaultName = new PrinterSettings().PrinterName;
             try
             {
                 using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Name,DriverName,PortName,Default FROM Win32_Printer"))
