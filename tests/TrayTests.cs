@@ -1,0 +1,32 @@
+using System.IO;
+using System.Net.Http;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SyleRen.OutputDeviceAgent.Tests
+{
+    public class TrayTests
+    {
+        [Fact]
+        public void CopyPairingToken_PutsTheTokenOnTheClipboard()
+        {
+            using (AgentHost agent = new AgentHost())
+            {
+                agent.OnUi(() => { Clipboard.SetText("before"); return 0; });
+                agent.Click(2);
+                Assert.Equal(File.ReadAllText(Path.Combine(AgentHost.DataDirectory, "output-agent-token.txt")), agent.OnUi(Clipboard.GetText));
+            }
+        }
+
+        [Fact]
+        public void Stop_ClosesTheListener()
+        {
+            using (AgentHost agent = new AgentHost())
+            {
+                Assert.Equal(200, agent.Send("GET", "/health").Status);
+                System.Console.Error.WriteLine("stopping " + System.DateTime.Now); agent.Dispose(); System.Console.Error.WriteLine("stopped " + System.DateTime.Now);
+                Assert.ThrowsAny<HttpRequestException>(() => agent.Send("GET", "/health"));
+            }
+        }
+    }
+}
