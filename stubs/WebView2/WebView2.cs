@@ -52,7 +52,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2PrintSettings
     {
         public string PrinterName { get; set; }
-        public int Copies { get; set; } = 1;
+        public int Copies { get; set; }
         public bool ShouldPrintBackgrounds { get; set; }
         public bool ShouldPrintHeaderAndFooter { get; set; }
         public CoreWebView2PrintMediaSize MediaSize { get; set; }
@@ -60,8 +60,8 @@ namespace Microsoft.Web.WebView2.Core
         public double MarginBottom { get; set; }
         public double MarginLeft { get; set; }
         public double MarginRight { get; set; }
-        public double PageWidth { get; set; } = 8.5;
-        public double PageHeight { get; set; } = 11;
+        public double PageWidth { get; set; }
+        public double PageHeight { get; set; }
     }
 
     public class CoreWebView2
