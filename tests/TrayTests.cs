@@ -24,7 +24,7 @@ namespace SyleRen.OutputDeviceAgent.Tests
             using (AgentHost agent = new AgentHost())
             {
                 Assert.Equal(200, agent.Send("GET", "/health").Status);
-                System.Console.Error.WriteLine("stopping " + System.DateTime.Now); agent.Dispose(); System.Console.Error.WriteLine("stopped " + System.DateTime.Now);
+                agent.Dispose();
                 Assert.ThrowsAny<HttpRequestException>(() => agent.Send("GET", "/health"));
             }
         }
