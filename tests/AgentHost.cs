@@ -21,6 +21,8 @@ namespace SyleRen.OutputDeviceAgent.Tests
     public sealed class AgentHost : IDisposable
     {
         public static readonly string DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyleRen");
+        /// <summary>The pairing token as the agent keeps it in output-agent-token.txt.</summary>
+        public static string KeptToken { get { return File.ReadAllText(Path.Combine(DataDirectory, "output-agent-token.txt")); } }
         private static readonly BlockingCollection<AgentHost> starts = new BlockingCollection<AgentHost>();
         internal OutputAgentContext Context;
         private Exception failure;

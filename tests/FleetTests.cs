@@ -63,7 +63,7 @@ namespace SyleRen.OutputDeviceAgent.Tests
         [Fact]
         public void Registration_RecordsTheNode_AndAWrongSecretIsRefused()
         {
-            string token = File.ReadAllText(Path.Combine(AgentHost.DataDirectory, "output-agent-token.txt"));
+            string token = AgentHost.KeptToken;
             FleetHost.WaitForPage("<tr><td>" + node + "</td>.*<td>" + token + "</td><td>Office_PDF \\(default\\), Front_Desk</td></tr>");
 
             string errorFile = Path.Combine(AgentHost.DataDirectory, "output-agent-registration-error.txt");

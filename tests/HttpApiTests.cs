@@ -17,7 +17,7 @@ namespace SyleRen.OutputDeviceAgent.Tests
         public void HealthIsOpen_AndPairingGivesTheKeptTokenToLocalCallersOnly()
         {
             Assert.Equal((200, "{\"ok\":true,\"service\":\"NOC Output Device Agent\",\"version\":\"1.1.0\",\"network\":true,\"token_required_for_remote\":true}"), agent.Send("GET", "/health", origin: Foreign));
-            string kept = File.ReadAllText(Path.Combine(AgentHost.DataDirectory, "output-agent-token.txt"));
+            string kept = AgentHost.KeptToken;
             Assert.Equal((200, "{\"ok\":true,\"token\":\"" + kept + "\"}"), agent.Send("GET", "/pairing"));
             Assert.Equal((403, "{\"ok\":false,\"error\":\"pairing_local_only\"}"), agent.Send("GET", "/pairing", origin: Foreign));
         }
@@ -25,7 +25,7 @@ namespace SyleRen.OutputDeviceAgent.Tests
         [Fact]
         public void Printers_ListsCupsQueues_AndForeignCallersNeedTheToken()
         {
-            string token = File.ReadAllText(Path.Combine(AgentHost.DataDirectory, "output-agent-token.txt"));
+            string token = AgentHost.KeptToken;
             Assert.Equal((200, "[\"Office_PDF\",\"Front_Desk\"]"), agent.Send("GET", "/printers"));
             Assert.Equal((401, "{\"ok\":false,\"error\":\"invalid_output_agent_token\"}"), agent.Send("GET", "/printers", origin: Foreign));
             Assert.Equal((200, "[\"Office_PDF\",\"Front_Desk\"]"), agent.Send("GET", "/printers", origin: Foreign, token: token));

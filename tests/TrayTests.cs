@@ -14,7 +14,7 @@ namespace SyleRen.OutputDeviceAgent.Tests
             {
                 agent.OnUi(() => { Clipboard.SetText("before"); return 0; });
                 agent.Click(2);
-                Assert.Equal(File.ReadAllText(Path.Combine(AgentHost.DataDirectory, "output-agent-token.txt")), agent.OnUi(Clipboard.GetText));
+                Assert.Equal(AgentHost.KeptToken, agent.OnUi(Clipboard.GetText));
             }
         }
 
