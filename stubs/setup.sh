@@ -8,8 +8,12 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $packages
 fi
-pgrep -x cupsd >/dev/null || cupsd
-for i in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+# A cupsd that is still ending (say, from a stopped session) counts as absent: wait it out, then start one.
+for i in $(seq 100); do
+    [ "$(lpstat -r 2>/dev/null)" = "scheduler is running" ] && break
+    pgrep -x cupsd >/dev/null || cupsd
+    sleep 0.2
+done
 for queue in Office_PDF Front_Desk; do
     lpstat -p "$queue" >/dev/null 2>&1 || lpadmin -p "$queue" -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 done
