@@ -660,7 +660,10 @@ namespace SyleRen.OutputDeviceAgent
                     start.CreateNoWindow = true;
                     using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
                     {
-                        if (process == null) throw new InvalidOperationException("file_print_handler_unavailable");
+                        // Start returns null when the shell hands the file to a handler that is
+                        // already running: the copy was still dispatched, and there is no process
+                        // to wait on.
+                        if (process == null) continue;
                         // Waits up to 60 s for each copy's process. A timeout does not count as a
                         // failure.
                         process.WaitForExit(60000);
