@@ -206,9 +206,8 @@ namespace SyleRen.OutputDeviceAgent
                 // X-UA-Signature header.
                 if (instanceId != "server-local" && secret != "")
                 {
-                    byte[] secretBytes = Encoding.UTF8.GetBytes(secret);
                     string secretHash;
-                    using (SHA256 hash = SHA256.Create()) secretHash = BitConverter.ToString(hash.ComputeHash(secretBytes)).Replace("-", "").ToLowerInvariant();
+                    using (SHA256 hash = SHA256.Create()) secretHash = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(secret))).Replace("-", "").ToLowerInvariant();
                     using (HMACSHA256 signature = new HMACSHA256(Encoding.UTF8.GetBytes(secretHash)))
                         request.Headers["X-UA-Signature"] = BitConverter.ToString(signature.ComputeHash(Encoding.UTF8.GetBytes(timestamp + "." + nonce + "." + body))).Replace("-", "").ToLowerInvariant();
                 }
@@ -274,10 +273,7 @@ namespace SyleRen.OutputDeviceAgent
             using (Stream stream = await request.GetRequestStreamAsync()) await stream.WriteAsync(bytes, 0, bytes.Length);
             using (HttpWebResponse response = (HttpWebResponse)(await request.GetResponseAsync()))
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-            {
-                string response_text = await reader.ReadToEndAsync();
-                return json.Deserialize<Dictionary<string, object>>(response_text);
-            }
+                return json.Deserialize<Dictionary<string, object>>(await reader.ReadToEndAsync());
         }
 
         private async Task PollFleetJobs()
@@ -305,15 +301,12 @@ namespace SyleRen.OutputDeviceAgent
                         string typeText = Convert.ToString(jobData.ContainsKey("type") ? jobData["type"] : "HTML");
                         if (string.Equals(typeText, "FILE", StringComparison.OrdinalIgnoreCase))
                         {
-                            // Copied to a fresh local so the lambda below captures this job's
-                            // dictionary.
-                            Dictionary<string, object> data = jobData;
                             message = await Task.Run(() => PrintFile(new FilePrintJob
                             {
-                                printer = Convert.ToString(data["printer"]),
-                                copies = Convert.ToInt32(data["copies"]),
-                                file_name = Convert.ToString(data["file_name"]),
-                                file_base64 = Convert.ToString(data["file_base64"])
+                                printer = Convert.ToString(jobData["printer"]),
+                                copies = Convert.ToInt32(jobData["copies"]),
+                                file_name = Convert.ToString(jobData["file_name"]),
+                                file_base64 = Convert.ToString(jobData["file_base64"])
                             }));
                         }
                         else
@@ -432,8 +425,7 @@ namespace SyleRen.OutputDeviceAgent
                 // some other way, such as the tray menu.
                 if (path == "/pairing" && context.Request.HttpMethod == "GET")
                 {
-                    bool localRequest = IsLocalCaller(context.Request);
-                    if (!localRequest)
+                    if (!IsLocalCaller(context.Request))
                     {
                         context.Response.StatusCode = 403;
                         WriteJson(context.Response, new Dictionary<string, object> { { "ok", false }, { "error", "pairing_local_only" } });
