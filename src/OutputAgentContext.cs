@@ -82,7 +82,7 @@ namespace SyleRen.OutputDeviceAgent
 
         private void OpenSettings()
         {
-            try { System.Diagnostics.Process.Start("http://127.0.0.1:8080/mikrotik/admin/output_devices.php"); }
+            try { Process.Start("http://127.0.0.1:8080/mikrotik/admin/output_devices.php"); }
             catch { }
         }
 
@@ -216,7 +216,7 @@ namespace SyleRen.OutputDeviceAgent
                 using (Stream stream = await request.GetRequestStreamAsync()) await stream.WriteAsync(bytes, 0, bytes.Length);
                 // The response is opened only to confirm the request succeeded; a non-success
                 // status throws and is logged above. Its body is not read.
-                using (HttpWebResponse response = (HttpWebResponse)(await request.GetResponseAsync())) { }
+                using (WebResponse response = await request.GetResponseAsync()) { }
             }
             catch (Exception ex)
             {
@@ -271,7 +271,7 @@ namespace SyleRen.OutputDeviceAgent
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             request.ContentLength = bytes.Length;
             using (Stream stream = await request.GetRequestStreamAsync()) await stream.WriteAsync(bytes, 0, bytes.Length);
-            using (HttpWebResponse response = (HttpWebResponse)(await request.GetResponseAsync()))
+            using (WebResponse response = await request.GetResponseAsync())
             using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 return json.Deserialize<Dictionary<string, object>>(await reader.ReadToEndAsync());
         }
@@ -648,7 +648,7 @@ namespace SyleRen.OutputDeviceAgent
                     start.UseShellExecute = true;
                     start.WindowStyle = ProcessWindowStyle.Hidden;
                     start.CreateNoWindow = true;
-                    using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(start))
+                    using (Process process = Process.Start(start))
                     {
                         // Start returns null when the shell hands the file to a handler that is
                         // already running: the copy was still dispatched, and there is no process
@@ -733,7 +733,7 @@ namespace SyleRen.OutputDeviceAgent
                     RedirectStandardOutput = true,
                     StandardOutputEncoding = Encoding.UTF8
                 };
-                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(start))
+                using (Process p = Process.Start(start))
                 {
                     // Standard output is read to the end before waiting, so a full pipe cannot
                     // block the child process. The 5 s wait comes after that read.
