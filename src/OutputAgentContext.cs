@@ -686,7 +686,6 @@ namespace SyleRen.OutputDeviceAgent
         private static List<Dictionary<string, object>> PrinterDetails()
         {
             List<Dictionary<string, object>> printers = new List<Dictionary<string, object>>();
-            string defaultName = new PrinterSettings().PrinterName;
             try
             {
                 using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Name,DriverName,PortName,Default FROM Win32_Printer"))
@@ -701,6 +700,7 @@ namespace SyleRen.OutputDeviceAgent
             {
                 // This fallback runs when the WMI query fails. Any printers already added before
                 // the failure stay in the list.
+                string defaultName = new PrinterSettings().PrinterName;
                 foreach (string name in PrinterSettings.InstalledPrinters) printers.Add(new Dictionary<string, object> { { "name", name }, { "driver", "" }, { "port", "" }, { "default", name == defaultName } });
             }
             return printers;
